@@ -20,7 +20,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 internal static class RelinkGuard {
-  const string PublicKey = "<RSAKeyValue><Modulus>ibDreNbgI3QG7HChZlyyRWc9SoAmNSsX7Ki1L4R5ny1HIt6uA6n2rJjZHVHSSFTNeqyE0emQ4tNfluXJRbyga4iBWDfA3N+av8Qk1piWs+uIfUDhxussnn6LTIccqAZaWBoXiv2jWrhN3V5ZbUCOzusCmbNecltGKY/NvQlFMI+ufN3prvlnxT88cIUmsjuCi0RLw5fbtsIoqiZYCmjRe+oX0jTSl9hYd23QUCxfh8BL1WVZu3PTrhUu80EtA5KJCHsk8pU/T3Gx2Um4DdclG+1TRWrIRsSAfXiNW/GmRQyUSCOly6ew0UolvP7nxtsUdxDRyZZ0R6XJk6Mn6L3nC9q7XMJ0Mxa38VY56Vheh9uCEzvjG7bA1D3PXnFGJcTGAPac9jUH9EHlfIJdE/4UO/hnV4uy+lwXGjAD23hMEOdwciD2LPrznXc/CCaOXlIKNkw52ty6dAYMiJYdBRrbbuYl3AYHXTTAxWZngWsL0OxKdWZfkfFQH5EBq2vuupqT</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+  const string PublicKey = "<RSAKeyValue><Modulus>2ZgXhnouWd0MyrJjGGceDdbX0ec67cWWy+cSXU/OICtJ970sE0mUmiuJkvud9TdEX7NZ1gaXJCZKp8CsTLeJ1jpr+jgRpOEfWPpEVwWxzk6hCGXMdWkRNIAhx9/yLZCIEabtTOdy3ebsu9RTpIQ2DU6vKu6RYH2VGGPLB2nI1Lz/1rpzeYIkRhMR2v26f2WHPRXHmYrn0pysIORku+fAzhg0Bh+YXrysD5h968oXiy5s9DNwZ7lhvDOpB2zD4AqjnNWIDpb1O7HQNldg1h2GiKqy5ejVs6icpH2L2g2k79oCvNfX88KEtwEQYmnMB7sjcVid7XAX4xEwlbIxga06jTwsAbpKNOFj1uCKONs1vT1xybLNcQROnHJQwLT5KwHyz7t6oLG6IjMF/wr6WRqEuzSwfgokR4XKed4/v+CmkKMkd0JSG5xnPextluAJjnoNfEen7hYPk/8FPDIX4JLyF1P+UWUS6QOcjNYeLN5V6nc877zaFxUj+iSXVe3ZruJR</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
   const string Version = "1.1.2";
   static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 256 * 1024 };
   static readonly ConcurrentDictionary<string, string> Stamps = new ConcurrentDictionary<string, string>();
