@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Threading;
 using Xunit;
 
@@ -35,6 +37,10 @@ public sealed class GuardTests : IDisposable {
   static bool WaitFor(Func<bool> condition, int seconds = 30) {
     for (var end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end; Thread.Sleep(200)) if (condition()) return true;
     return condition();
+  }
+  bool Holds(string path, byte[] bytes) { try { return File.ReadAllBytes(F(path)).SequenceEqual(bytes); } catch (IOException) { return false; } }
+  string Recovery(string path) {
+    using (var sha = SHA256.Create()) return F("resources/recovery/" + BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(F(path)))).Replace("-", "").ToLowerInvariant() + ".gz");
   }
   int Verify() { var process = Start("--verify-only"); process.WaitForExit(); return process.ExitCode; }
 
@@ -89,5 +95,28 @@ public sealed class GuardTests : IDisposable {
     Lock(DateTime.UtcNow.AddMinutes(-1));
     Start();
     Assert.True(WaitFor(() => Log().Length > 0));
+  }
+
+  [Fact]
+  public void ChangeWhileRunningEndsClientAndRepairs() {
+    var process = Start();
+    Assert.True(WaitFor(() => Log().Length > 0));
+    var asar = File.ReadAllBytes(F("resources/app.asar"));
+    File.AppendAllText(F("resources/app.asar"), "x");
+    Assert.True(WaitFor(() => !Directory.Exists("/proc/" + ClientPids()[0]) && Holds("resources/app.asar", asar), 25));
+    Thread.Sleep(1000);
+    Assert.False(process.HasExited);
+  }
+
+  [Fact]
+  public void FailedRepairLeavesNoFileAndStartsNoClient() {
+    var size = (int)new FileInfo(F("resources/app.asar")).Length;
+    using (var gzip = new GZipStream(File.Create(Recovery("resources/app.asar")), CompressionMode.Compress)) gzip.Write(new byte[size], 0, size);
+    File.Delete(F("resources/app.asar"));
+    var process = Start();
+    Thread.Sleep(5000);
+    Assert.False(process.HasExited);
+    Assert.Empty(Log());
+    Assert.Empty(Directory.GetFiles(F("resources"), "app.asar*"));
   }
 }
