@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading;
 using Xunit;
@@ -118,5 +119,18 @@ public sealed class GuardTests : IDisposable {
     Assert.False(process.HasExited);
     Assert.Empty(Log());
     Assert.Empty(Directory.GetFiles(F("resources"), "app.asar*"));
+  }
+
+  [Fact]
+  public void RepairByDownloadFetchesMissingFileThenStartsClient() {
+    using (var server = Process.Start(new ProcessStartInfo(Path.Combine(Project, "stubs/repair-server")) { UseShellExecute = false })) try {
+      Assert.True(WaitFor(() => { try { using (new TcpClient("localhost", 8443)) return true; } catch (SocketException) { return false; } }));
+      var asar = File.ReadAllBytes(F("resources/app.asar"));
+      File.Delete(Recovery("resources/app.asar"));
+      File.Delete(F("resources/app.asar"));
+      Start();
+      Assert.True(WaitFor(() => Log().Length > 0));
+      Assert.Equal(asar, File.ReadAllBytes(F("resources/app.asar")));
+    } finally { server.Kill(); }
   }
 }
