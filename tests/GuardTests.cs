@@ -21,11 +21,8 @@ public sealed class GuardTests : IDisposable {
     Directory.Delete(Folder, true);
   }
 
-  static int Run(string file, params string[] args) {
-    using (var process = Process.Start(new ProcessStartInfo(file, string.Join(" ", args.Select(arg => "\"" + arg + "\""))) { UseShellExecute = false })) {
-      process.WaitForExit();
-      return process.ExitCode;
-    }
+  static void Run(string file, params string[] args) {
+    using (var process = Process.Start(new ProcessStartInfo(file, string.Join(" ", args.Select(arg => "\"" + arg + "\""))) { UseShellExecute = false })) process.WaitForExit();
   }
   Process Start(params string[] args) {
     var start = new ProcessStartInfo("mono", "\"" + F("RelinkGuard.exe") + "\" " + string.Join(" ", args)) { UseShellExecute = false, WorkingDirectory = Path.GetTempPath() };
