@@ -233,7 +233,9 @@ internal static class RelinkGuard {
       // Both variables are removed so an inherited environment cannot change how the client
       // starts.
       start.EnvironmentVariables.Remove("ELECTRON_RUN_AS_NODE"); start.EnvironmentVariables.Remove("NODE_OPTIONS");
-      using (var process = StartClient(start)) {
+      // No using block here: a disposed Process could not be stopped by the catch below.
+      var process = StartClient(start);
+      {
         ActiveChild = process;
         using (var watcher = new FileSystemWatcher(Root)) {
           bool initial = true;

@@ -107,6 +107,15 @@ public sealed class GuardTests : IDisposable {
   }
 
   [Fact]
+  public void CheckErrorWhileRunningEndsClient() {
+    Start();
+    Assert.True(WaitFor(() => Log().Length > 0));
+    File.Move(F("resources/app.asar"), F("app.asar.copy"));
+    Run("ln", "-s", F("app.asar.copy"), F("resources/app.asar"));
+    Assert.True(WaitFor(() => !Directory.Exists("/proc/" + ClientPids()[0]), 25));
+  }
+
+  [Fact]
   public void FailedRepairLeavesNoFileAndStartsNoClient() {
     var size = (int)new FileInfo(F("resources/app.asar")).Length;
     using (var gzip = new GZipStream(File.Create(Recovery("resources/app.asar")), CompressionMode.Compress)) gzip.Write(new byte[size], 0, size);
